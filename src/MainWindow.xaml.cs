@@ -508,6 +508,8 @@ namespace license_client
                 string licenseEncoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(licenseResponse["O_FILE"].ToString()));
                 byte[] licensebytes = Convert.FromBase64String(licenseEncoded);
                 File.WriteAllBytes(_licenseFile, licensebytes);
+                // The fields are enabled only while no licence is active; SetLicenseStatus disables them.
+                bool _isFirstLicense = CustomerInput.IsEnabled;
                 SetLicenseStatus("1");
                 if (_isSilent)
                 {
@@ -515,7 +517,7 @@ namespace license_client
                 }
                 else
                 {
-                    if (CustomerInput.IsEnabled)
+                    if (_isFirstLicense)
                     {
                         ShowInfo(I18N("MsgLicenseComplete"));
                     }
@@ -620,7 +622,8 @@ namespace license_client
             if (_licenseText.Length > 12)
             {
                 int _posDongle = _licenseText.IndexOf("dongle");
-                _isDongleLicense = _licenseText.Substring(_posDongle + 7, 5).IndexOf("true ") >= 0;
+                // Decrypt drops spaces, so the value is matched without a trailing one.
+                _isDongleLicense = _licenseText.Substring(_posDongle + 7, 5).IndexOf("true") >= 0;
             }
             return _isDongleLicense;
         }
@@ -653,7 +656,7 @@ namespace license_client
             String _iv = "A79681FDC42BE350";
             string result="";
 
-            for (int i = 0; i < (iSource.Length - 3); i+=3)
+            for (int i = 0; i <= (iSource.Length - 3); i+=3)
             {
                 int high = _key.IndexOf((char)iSource[i]);
                 int low = _iv.IndexOf((char)iSource[i+2]);
