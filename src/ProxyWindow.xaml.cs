@@ -152,7 +152,8 @@ namespace license_client
             var username = TextBoxProxyUser.Text;
             var password = TextBoxProxyPassword.Password;
 
-            var isActive = (bool)(RadioUseProxy.IsChecked) ? "1" : "0";
+            // The system proxy (type 2) is a proxy too: CheckProxyFile uses it only with IsActive 1.
+            var isActive = ((bool)(RadioUseProxy.IsChecked) || (bool)(RadioAutoProxy.IsChecked)) ? "1" : "0";
             var proxyType = GetProxyType();
             var uri = "";
 
