@@ -751,10 +751,10 @@ namespace license_client
         private void SettingsFileCorrupt()
         {
             FileInfo fi = new FileInfo(_settingsJson);
-            // The backup name is built from the current date and time with '.' and ':' replaced,
-            // since ':' cannot appear in a Windows file name. The original is deleted after the
-            // copy, so the next read finds no settings.
-            string newName = "settings_" + DateTime.Now.ToShortDateString().Replace('.', '_') + "_" + DateTime.Now.ToLongTimeString().Replace(':', '_');
+            // The backup name is built from the current date and time with '.', '/' and ':'
+            // replaced, since '/' and ':' cannot appear in a Windows file name. The original is
+            // deleted after the copy, so the next read finds no settings.
+            string newName = "settings_" + DateTime.Now.ToShortDateString().Replace('.', '_').Replace('/', '_') + "_" + DateTime.Now.ToLongTimeString().Replace(':', '_');
             newName = fi.DirectoryName + "\\" + newName + ".bak";
             File.Copy(_settingsJson, newName);
             File.Delete(_settingsJson);
@@ -921,9 +921,9 @@ namespace license_client
                 KeyDataCollection _section = data["USER"];
                 if (_section != null)
                 {
-                    string _lic = _section["LicenseNo"];
-                    string _sub = _section["SublicenseNo"];
-                    string _cust = _section["CustomerNo"];
+                    string _lic = _section["LicenseNo"] ?? "";
+                    string _sub = _section["SublicenseNo"] ?? "";
+                    string _cust = _section["CustomerNo"] ?? "";
                     // All three numbers must be non-empty; a partial USER section is ignored.
                     if ((_lic.Length > 0) && (_sub.Length > 0) && (_cust.Length > 0))
                     {

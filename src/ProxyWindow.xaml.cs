@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Newtonsoft.Json;
@@ -198,7 +199,7 @@ namespace license_client
 
             try
             {
-                uri = testingUri.Length == 0 ? string.Empty : WebRequest.DefaultWebProxy.GetProxy(new Uri(testingUri)).ToString();
+                uri = testingUri.Length == 0 ? string.Empty : new Uri(testingUri).ToString();
             }
             catch (Exception)
             {
@@ -261,7 +262,7 @@ namespace license_client
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                _asyncResponse = await (await httpProxyClient.GetAsync(_mainWindow.VersionUrl)).Content.ReadAsStringAsync();
+                _asyncResponse = await (await httpProxyClient.GetAsync(_mainWindow.VersionUrl)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
 
                 if (_asyncResponse.Equals(string.Empty))
                 {
@@ -280,6 +281,10 @@ namespace license_client
             catch (NotSupportedException)
             {
                 _mainWindow.ShowError(I18N("MsgErrHTTPSNotSupported"));
+            }
+            catch (TaskCanceledException)
+            {
+                _mainWindow.ShowError(I18N("MsgErrCannotCreateProxy"));
             }
 
             Application.Current.Dispatcher.Invoke(() =>
