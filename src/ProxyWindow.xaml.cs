@@ -158,7 +158,7 @@ namespace license_client
             var proxyType = GetProxyType();
             var uri = "";
 
-            if (proxyType == 1)
+            if (proxyType == MainWindow.UseProxy)
             {
                 uri = GenerateUri(url, proxyPort);
 
@@ -213,10 +213,10 @@ namespace license_client
 
         private int GetProxyType()
         {
-            var proxyType = 0;
+            var proxyType = MainWindow.NoProxy;
 
-            if (RadioAutoProxy.IsChecked.Value) proxyType = 2;
-            else if (RadioUseProxy.IsChecked.Value) proxyType = 1;
+            if (RadioAutoProxy.IsChecked.Value) proxyType = MainWindow.AutoProxy;
+            else if (RadioUseProxy.IsChecked.Value) proxyType = MainWindow.UseProxy;
 
             return proxyType;
         }
@@ -227,16 +227,16 @@ namespace license_client
             HttpClient httpProxyClient = null;
             int proxyType = GetProxyType();
 
-            if (proxyType.Equals(0))
+            if (proxyType.Equals(MainWindow.NoProxy))
             {
                 return;
             }
 
-            if (proxyType.Equals(2))
+            if (proxyType.Equals(MainWindow.AutoProxy))
             {
                 httpProxyClient = _mainWindow.CreateAutomaticProxy();
             }
-            else if (proxyType.Equals(1))
+            else if (proxyType.Equals(MainWindow.UseProxy))
             {
                 var testingUri = GenerateUri(TextBoxProxyName.Text, TextBoxProxyPort.Text);
 
