@@ -160,9 +160,6 @@ namespace license_client
             CustomerLabel.Content = I18N("customerLabel");
             LicenseLabel.Content = I18N("licenseLabel");
             SublicenseLabel.Content = I18N("sublicenseLabel");
-            CustomerLabel.Content = I18N("customerLabel");
-            LicenseLabel.Content = I18N("licenseLabel");
-            SublicenseLabel.Content = I18N("sublicenseLabel");
             GetLicenseButton.Content = I18N("getLicenseButton");
             SublicenseButton.Content = I18N("sublicenseButton");
             ReleaseLicenseButton.Content = I18N("releaseLicenseButton");
