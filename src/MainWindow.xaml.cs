@@ -220,7 +220,7 @@ namespace license_client
             this.ComputerNameStatus.Text = I18N("Computername") + ": " + _computerName;
             this.VersionStatusText.Text = I18N("Version") + ": " + FileVersionInfo.GetVersionInfo(AppDomain.CurrentDomain.FriendlyName).ProductVersion;
 
-            string busDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + "\\RENBERIA\\ELEKTROMANAGER11\\";
+            string busDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + "\\RENBERIA\\" + _applicationDir + "\\";
             _licenseFile = busDir + _licenseFile;
             _iniLicense2C = busDir + _iniLicense2C;
 
@@ -236,7 +236,7 @@ namespace license_client
 
             // This file must exist. Its product version is sent with every licence request as
             // I_FULL_VERSION.
-            string _applicationFile = AppDomain.CurrentDomain.BaseDirectory + "..\\Bin\\ELEKTROMANAGER.exe";
+            string _applicationFile = AppDomain.CurrentDomain.BaseDirectory + "..\\Bin\\" + _applicationName;
             _applicationFullVersion = FileVersionInfo.GetVersionInfo(_applicationFile).ProductVersion;
             CheckProxyFile();
             CenterWindowOnScreen(this);
