@@ -369,7 +369,7 @@ namespace license_client
                 // generic error even in silent mode.
                 if ((responseMessage.Length > 0) && (!_isSilent))
                 {
-                    JObject jResponse = JObject.Parse(responseMessage.ToString());
+                    JObject jResponse = JObject.Parse(responseMessage);
                     // The version endpoint reports success as "200", unlike the licence endpoints,
                     // which use "0".
                     if (jResponse["O_ERR"].ToString() != "200")
@@ -570,7 +570,7 @@ namespace license_client
                 };
                 var req = new FormUrlEncodedContent(dict);
                 var response = await Internet.PostAsync(_releaseLicenseUrl, req);
-                JObject getLicenseResponse = JObject.Parse((await response.Content.ReadAsStringAsync()).ToString());
+                JObject getLicenseResponse = JObject.Parse(await response.Content.ReadAsStringAsync());
                 string licErr = getLicenseResponse["O_ERR"].ToString();
                 // These four codes all count as released: local licence files are deleted and the
                 // settings are marked inactive. Any other code keeps the local licence.

@@ -186,7 +186,7 @@ namespace license_client
 				var content = new FormUrlEncodedContent(values);
 				var response = await _mainWindow.Internet.PostAsync(_mainWindow.GetLicensesUrl, content);
 				var responseString = await response.Content.ReadAsStringAsync();
-				JObject jsonObject = JObject.Parse(responseString.ToString());
+				JObject jsonObject = JObject.Parse(responseString);
 				if (jsonObject["O_ERR"].ToString() == "200")
 				{
 					JArray JLicenses = (JArray)jsonObject["licenses"];
@@ -247,15 +247,13 @@ namespace license_client
 				// it before the first click, and license buttons exist only after that call has
 				// filled the panel.
 				_selectedLicense.FontWeight = FontWeights.Normal;
-				string Customer = CustomerInput.Text;
-				string Password = PasswordInput.Password;
 				Button button = (Button)sender;
                 _selectedLicense = button;
                 _selectedLicense.FontWeight = FontWeights.Bold;
                 _license = button.Tag.ToString();
                 string request = "{\"I_LICENSE_NO\":" + JsonConvert.ToString(_license) +
-                                ", \"I_CUSTOMER_NO\":" + JsonConvert.ToString(Customer) +
-                                ", \"I_PASSWORD\": " + JsonConvert.ToString(Password) + "}";
+                                ", \"I_CUSTOMER_NO\":" + JsonConvert.ToString(CustomerInput.Text) +
+                                ", \"I_PASSWORD\": " + JsonConvert.ToString(PasswordInput.Password) + "}";
                 GetSublicensesAsync(request);
             }
         }
@@ -280,8 +278,8 @@ namespace license_client
                     var content = new FormUrlEncodedContent(values);
                     var response = await _mainWindow.Internet.PostAsync(_mainWindow.GetSublicensesUrl, content);
                     var responseString = await response.Content.ReadAsStringAsync();
-                    try { jsonObject = JObject.Parse(responseString.ToString()); } catch (Exception ex){
-                        if (attempt == 1) _mainWindow.ShowError(I18N("MsgVerifyConnection") + "\n\n" + ex.Message + "\n\n" + responseString.ToString());
+                    try { jsonObject = JObject.Parse(responseString); } catch (Exception ex){
+                        if (attempt == 1) _mainWindow.ShowError(I18N("MsgVerifyConnection") + "\n\n" + ex.Message + "\n\n" + responseString);
                         else Thread.Sleep(125);
                     }
                 } while ((null == jsonObject) && (--attempt > 0));
