@@ -220,11 +220,11 @@ namespace license_client
             this.ComputerNameStatus.Text = I18N("Computername") + ": " + _computerName;
             this.VersionStatusText.Text = I18N("Version") + ": " + FileVersionInfo.GetVersionInfo(AppDomain.CurrentDomain.FriendlyName).ProductVersion;
 
-            string busDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + "\\RENBERIA\\" + _applicationDir + "\\";
-            _licenseFile = busDir + _licenseFile;
-            _iniLicense2C = busDir + _iniLicense2C;
+            string applicationDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + "\\RENBERIA\\" + _applicationDir + "\\";
+            _licenseFile = applicationDataDir + _licenseFile;
+            _iniLicense2C = applicationDataDir + _iniLicense2C;
 
-            string iniDir = busDir + "Client\\";
+            string iniDir = applicationDataDir + "Client\\";
             _settingsJson = iniDir + _settingsJson;
             _proxyJson = iniDir + _proxyJson;
             _installationJson = iniDir + _installationJson;
@@ -478,14 +478,14 @@ namespace license_client
                 File.Delete(_licenseFile);
             }
             // Löschen aller lokalen License-Files, auch alte Bak-Files
-            string busDir = Path.GetDirectoryName(_licenseFile);
+            string licenseDir = Path.GetDirectoryName(_licenseFile);
             // Besides license.li2, any file in the licence folder matching these patterns is
             // deleted too. Directory.GetFiles throws if the folder does not exist.
-            foreach (string file in Directory.GetFiles(busDir, "*.*li2*"))
+            foreach (string file in Directory.GetFiles(licenseDir, "*.*li2*"))
             {
                 File.Delete(file);
             }
-            foreach (string file in Directory.GetFiles(busDir, "*license*.*"))
+            foreach (string file in Directory.GetFiles(licenseDir, "*license*.*"))
             {
                 File.Delete(file);
             }
@@ -570,8 +570,8 @@ namespace license_client
                 };
                 var req = new FormUrlEncodedContent(dict);
                 var response = await Internet.PostAsync(_releaseLicenseUrl, req);
-                JObject getLicenseResponse = JObject.Parse(await response.Content.ReadAsStringAsync());
-                string licErr = getLicenseResponse["O_ERR"].ToString();
+                JObject releaseLicenseResponse = JObject.Parse(await response.Content.ReadAsStringAsync());
+                string licErr = releaseLicenseResponse["O_ERR"].ToString();
                 // These four codes all count as released: local licence files are deleted and the
                 // settings are marked inactive. Any other code keeps the local licence.
                 if ((licErr == "0") || (licErr == "1") || (licErr == "-5") || (licErr == "400"))
@@ -584,7 +584,7 @@ namespace license_client
                     }
                 } else
                 {
-                    ShowError(getLicenseResponse["O_MSG"].ToString());
+                    ShowError(releaseLicenseResponse["O_MSG"].ToString());
                 }
             }
             catch (HttpRequestException e)
@@ -683,13 +683,13 @@ namespace license_client
         {
             if (File.Exists(_proxyJson))
             {
-                JObject settingsResponse = JObject.Parse(File.ReadAllText(_proxyJson));
+                JObject proxyResponse = JObject.Parse(File.ReadAllText(_proxyJson));
                 // IsActive 1 selects a proxy. Type 2 uses the system proxy; any other or missing
                 // Type needs Uri, Username and Password in the file. Without the file, or with
                 // IsActive other than 1, a plain HttpClient is used.
-                if (((int)(settingsResponse["IsActive"]) == UseProxy))
+                if (((int)(proxyResponse["IsActive"]) == UseProxy))
                 {
-                    if ((settingsResponse["Type"] != null) && ((int)(settingsResponse["Type"]) == AutoProxy))
+                    if ((proxyResponse["Type"] != null) && ((int)(proxyResponse["Type"]) == AutoProxy))
                     {
                         Internet = CreateAutomaticProxy();
                     }
@@ -697,7 +697,7 @@ namespace license_client
                     {
                         // ToString on a missing key throws, so each of the three keys must be
                         // present. An empty string is allowed.
-                        Internet = CreateManualProxy(settingsResponse["Uri"].ToString(), settingsResponse["Username"].ToString(), settingsResponse["Password"].ToString());
+                        Internet = CreateManualProxy(proxyResponse["Uri"].ToString(), proxyResponse["Username"].ToString(), proxyResponse["Password"].ToString());
                     }
                 }
                 else
